@@ -4,6 +4,15 @@ using System.Text;
 
 namespace WarpSentinel.Core
 {
+    /// <summary>One USN journal record: file and parent references, time (FILETIME), reason bits and name.</summary>
+    public sealed class UsnRecord
+    {
+        public ulong Frn, ParentFrn;
+        public long TimeStamp;
+        public uint Reason;
+        public string Name = "";
+    }
+
     // Rekordy dziennika zmian USN (NTFS) i ich podział na powody.
     public static class UsnParser
     {

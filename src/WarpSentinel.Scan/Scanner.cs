@@ -158,7 +158,8 @@ namespace WarpSentinel.Scan
             string localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? "";
             if (!string.IsNullOrEmpty(o.UserLocalAppData)) localAppData = o.UserLocalAppData;
             else if (!string.IsNullOrEmpty(o.UserProfile) || string.IsNullOrEmpty(localAppData)) localAppData = PathText.Combine(profile, "AppData\\Local");
-            string sid = id.User != null ? id.User.Value : "";
+            string sid = "";
+            try { sid = id.User != null ? id.User.Value : ""; } catch (NotImplementedException) { }   // Mono
             if (!string.IsNullOrEmpty(o.UserSid)) sid = o.UserSid;
             string user = Environment.UserName ?? "";
             if (!string.IsNullOrEmpty(o.UserName)) user = o.UserName;

@@ -16,4 +16,17 @@ namespace WarpSentinel.App
         public object Signatures;       // the signatures value (Json model: JsonObj/List/string)
         public string Player = "";
     }
+
+    /// <summary>The program's own file and its SHA-256 (lowercase hex), shown to the player and sent in the report.</summary>
+    internal static class SelfFile
+    {
+        public static readonly string Path = IOPath.GetFullPath(typeof(SelfFile).Assembly.Location);
+        public static readonly string Sha256 = Hash(Path);
+
+        private static string Hash(string path)
+        {
+            using (FileStream s = File.OpenRead(path))
+            using (SHA256 sha = SHA256.Create()) return FileHasher.Hex(sha.ComputeHash(s));
+        }
+    }
 }

@@ -31,6 +31,8 @@ namespace WarpSentinel.Win {
     public static extern ulong GetTickCount64();
     [DllImport("kernel32.dll")]
     public static extern bool AttachConsole(int pid);
+    public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, DWMWA_BORDER_COLOR = 34,
+                     DWMWA_CAPTION_COLOR = 35, DWMWA_TEXT_COLOR = 36;
     [DllImport("dwmapi.dll")]
     public static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
     [DllImport("wintrust.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
