@@ -208,7 +208,8 @@ namespace WarpSentinel.Scan
             {
                 using (proc)
                 {
-                    ProcInfo p = new ProcInfo { Pid = proc.Id, Name = proc.ProcessName + ".exe" };
+                    ProcInfo p = new ProcInfo { Pid = proc.Id };
+                    try { p.Name = proc.ProcessName + ".exe"; } catch (Exception) { continue; }   // the process has exited
                     try { p.Exe = proc.MainModule != null ? proc.MainModule.FileName : ""; } catch (Exception) { }
                     try { p.Created = proc.StartTime; } catch (Exception) { }
                     try { p.Session = proc.SessionId; } catch (Exception) { }
