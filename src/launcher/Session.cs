@@ -21,12 +21,6 @@ namespace WarpSentinel.App
     internal static class SelfFile
     {
         public static readonly string Path = IOPath.GetFullPath(typeof(SelfFile).Assembly.Location);
-        public static readonly string Sha256 = Hash(Path);
-
-        private static string Hash(string path)
-        {
-            using (FileStream s = File.OpenRead(path))
-            using (SHA256 sha = SHA256.Create()) return FileHasher.Hex(sha.ComputeHash(s));
-        }
+        public static readonly string Sha256 = new FileHasher().Sha256(Path);
     }
 }
