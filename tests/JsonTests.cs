@@ -42,6 +42,7 @@ namespace WarpSentinel.Tests
         [InlineData("[1] 2")]
         [InlineData("{'a':1}")]
         [InlineData("-")]
+        [InlineData("{\"x\":1e400}")]
         public void BadTextThrowsFormatException(string text)
         {
             Assert.Throws<FormatException>(() => Json.Parse(text));

@@ -267,7 +267,9 @@ namespace WarpSentinel.Core
             string s = t.Substring(start, p - start);
             long l;
             if (whole && long.TryParse(s, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out l)) return l;
-            return double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+            double d;
+            if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) throw Bad(start);
+            return d;
         }
     }
 }
