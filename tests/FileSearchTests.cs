@@ -23,7 +23,7 @@ namespace WarpSentinel.Tests
                 var roots = FileSearch.Dedupe(new[] { root + "/a", root, root + "x" });
                 Assert.Equal(new[] { root, root + "x" }, roots);
 
-                SearchOutcome r = FileSearch.Find("name", "cheat", "profile", roots, p, new FileHasher(), 1);
+                SearchOutcome r = FileSearch.Find("name", "cheat", "profile", roots, p, h, 1);
                 Assert.Equal(new object[] { "done", 2, true, "pokazano 1 z 2", 1 }, new object[] { r.Status, r.Total, r.Truncated, r.Note, r.Results.Count });
                 Assert.Equal("%USERPROFILE%/a/Cheat.exe", Json.Str(r.Results[0], "path"));
                 Assert.Equal(64, Json.Str(r.Results[0], "sha256").Length);
