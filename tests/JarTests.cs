@@ -35,6 +35,15 @@ namespace WarpSentinel.Tests
         }
 
         [Fact]
+        public void DeeplyNestedDescriptorStillGivesTheId()
+        {
+            string json = "{\"id\":\"deep\",\"x\":" + new string('[', 60000) + new string(']', 60000) + "}";
+            JarInfo i = JarInspector.ReadStream(new MemoryStream(Jar("fabric.mod.json", json)));
+            Assert.Null(i.Error);
+            Assert.Equal(new[] { "deep" }, i.ModIds);
+        }
+
+        [Fact]
         public void FileThatIsNoZipIsAnError()
         {
             string p = Path.GetTempFileName();

@@ -33,9 +33,12 @@ namespace WarpSentinel.Core
     /// <summary>
     /// JSON text to the model and back: object = JsonObj, array = List&lt;object&gt;, string, bool,
     /// long or double, null. Reading fields is safe on null and on a value of another type.
+    /// Text nested deeper than MaxDepth levels throws FormatException before it can overflow the stack.
     /// </summary>
     public static class Json
     {
+        private const int MaxDepth = 512;
+
         public static object Field(object o, string name)
         {
             var obj = o as JsonObj;
@@ -136,7 +139,7 @@ namespace WarpSentinel.Core
         {
             if (text == null) throw new FormatException("JSON: brak tekstu");
             int pos = 0;
-            object v = Value(text, ref pos);
+            object v = Value(text, ref pos, 0);
             SkipSpace(text, ref pos);
             if (pos != text.Length) throw Bad(pos);
             return v;
@@ -149,10 +152,10 @@ namespace WarpSentinel.Core
             while (p < t.Length && (t[p] == ' ' || t[p] == '\t' || t[p] == '\r' || t[p] == '\n' || t[p] == '\uFEFF')) p++;
         }
 
-        private static object Value(string t, ref int p)
+        private static object Value(string t, ref int p, int depth)
         {
             SkipSpace(t, ref p);
-            if (p >= t.Length) throw Bad(p);
+            if (p >= t.Length || depth > MaxDepth) throw Bad(p);
             char c = t[p];
             if (c == '{')
             {
@@ -168,7 +171,7 @@ namespace WarpSentinel.Core
                     SkipSpace(t, ref p);
                     if (p >= t.Length || t[p] != ':') throw Bad(p);
                     p++;
-                    obj.Add(key, Value(t, ref p));
+                    obj.Add(key, Value(t, ref p, depth + 1));
                     SkipSpace(t, ref p);
                     if (p < t.Length && t[p] == ',') { p++; continue; }
                     if (p < t.Length && t[p] == '}') { p++; return obj; }
@@ -183,7 +186,7 @@ namespace WarpSentinel.Core
                 if (p < t.Length && t[p] == ']') { p++; return list; }
                 while (true)
                 {
-                    list.Add(Value(t, ref p));
+                    list.Add(Value(t, ref p, depth + 1));
                     SkipSpace(t, ref p);
                     if (p < t.Length && t[p] == ',') { p++; continue; }
                     if (p < t.Length && t[p] == ']') { p++; return list; }
