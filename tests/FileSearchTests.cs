@@ -32,6 +32,10 @@ namespace WarpSentinel.Tests
                 Assert.Equal(new object[] { 1, false, sha, "%USERPROFILE%/a/b/cheat.jar" },
                     new object[] { r.Total, r.Truncated, Json.Str(r.Results[0], "sha256"), Json.Str(r.Results[0], "path") });
 
+                File.WriteAllText(root + "/a/b/cheat.jar", "22");
+                r = FileSearch.Find("sha256", new FileHasher().Sha256(root + "/a/b/cheat.jar"), "game", roots, p, h);
+                Assert.Equal(1, r.Total);
+
                 r = FileSearch.Find("name", "nothing", "drives", roots, p, h);
                 Assert.Equal(new object[] { "done", 0, false, "" }, new object[] { r.Status, r.Total, r.Truncated, r.Note });
             }

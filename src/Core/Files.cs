@@ -48,7 +48,7 @@ namespace WarpSentinel.Core
         }
     }
 
-    // Skrót SHA-256 pliku, z pamięcią podręczną po ścieżce.
+    // Skrót SHA-256 pliku, z pamięcią podręczną po ścieżce, rozmiarze i czasie zapisu.
     public sealed class FileHasher
     {
         public const long Mb = 1024 * 1024;
@@ -61,6 +61,7 @@ namespace WarpSentinel.Core
         {
             if (string.IsNullOrEmpty(path)) return "";
             string key = path.ToLowerInvariant();
+            try { var f = new FileInfo(path); key += "|" + f.Length + "|" + f.LastWriteTimeUtc.Ticks; } catch (Exception) { }
             lock (gate) { string c; if (cache.TryGetValue(key, out c)) return c; }
 
             try
