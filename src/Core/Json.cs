@@ -26,10 +26,7 @@ namespace WarpSentinel.Core
             Add(name, value);
         }
     }
-}
 
-namespace WarpSentinel.Core
-{
     /// <summary>
     /// JSON text to the model and back: object = JsonObj, array = List&lt;object&gt;, string, bool,
     /// long or double, null. Reading fields is safe on null and on a value of another type.
