@@ -38,7 +38,7 @@ namespace WarpSentinel.Ui
         private View view = View.Code;
         private volatile bool closing;
 
-        // --- kod (DESIGN.md §3.2) ---
+        // --- kod ---
         private readonly char[] cells = new char[6];
         private readonly double[] typedAt = new double[6];
         private int typed;
@@ -498,7 +498,7 @@ namespace WarpSentinel.Ui
             Ui(delegate () { stepsDone = Steps; SendReport(); });
         }
 
-        // ----------------------------------------------------------------- krok 3: wysłanie
+        // ----------------------------------------------------------------- wysłanie
 
         private void SendReport()
         {
@@ -696,7 +696,7 @@ namespace WarpSentinel.Ui
                 Draw.Spaced(g, "SELVITIA", fSmall, Theme.Muted, X(97), X(63), X(1));
             }
 
-            // info kafelek (DESIGN.md §3.2); przy ponownym wysłaniu – wyjaśnienie
+            // info kafelek; przy ponownym wysłaniu – wyjaśnienie
             if (Vis(clip, D(Pad, 96, 448, 90)))
             {
                 if (result != null) Draw.Paragraph(g, ResendInfo, fSmall13, Theme.Amber, X(Pad), X(100), X(448), X(21), false);
@@ -942,7 +942,7 @@ namespace WarpSentinel.Ui
             double t = T, local = t - endAt;
             Color accent = endKind == EndKind.Failed ? Theme.Amber : Theme.Green;
 
-            // odznaka: pop (DESIGN.md §10)
+            // odznaka: pop
             float cx = X(W / 2), cy = X(94), worR = X(46);
             double k = local % 2.0 / 2.0;
             if (k < 0.7)
