@@ -64,7 +64,7 @@ namespace WarpSentinel.Scan
         // ---------------------------------------------------------------- uruchamianie
 
         static long Now() { return TimeText.NowMs(); }
-        string Sha(string path, long maxMb = 128) { return hasher.Sha256(path, maxMb * 1048576); }
+        string Sha(string path, long maxMb = 128) { return hasher.Sha256(path, maxMb * FileHasher.Mb); }
 
         public ScanResult Run(long startedAt)
         {
@@ -101,7 +101,7 @@ namespace WarpSentinel.Scan
                 Script = "exe-1.2.0",
                 ScriptSha256 = exeSha, SignaturesVersion = sig.Version, Admin = ctx.IsAdmin,
                 Os = osText, StartedAt = startedAt
-            }, community, privacy, Now, 1433600);
+            }, community, privacy, Now, ReportBuilder.MaxReportBytes);
             return new ScanResult { Report = r.Key, Json = r.Value, Sections = community };
         }
 
@@ -405,7 +405,7 @@ namespace WarpSentinel.Scan
         void AddUnsignedPrograms(Section s)
         {
             long started = td.ScanStartMs;
-            long dayAgo = started - 24 * 3600000L;
+            long dayAgo = started - TimeText.DayMs;
             DateTime deadline = DateTime.UtcNow.AddSeconds(45);
             var ours = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (GameInfo g in ctx.GameInfos) if (g.Exe.Length > 0) ours.Add(g.Exe);
@@ -812,7 +812,7 @@ namespace WarpSentinel.Scan
         void SectionBam(Section s)
         {
             if (!ctx.IsAdmin) { s.Status = "skipped"; s.Note = "brak uprawnień administratora"; return; }
-            long cutoff = Now() - 7L * 24 * 3600000;
+            long cutoff = Now() - 7 * TimeText.DayMs;
             var raw = new List<KeyValuePair<string, long>>();
             bool any = false;
             foreach (string basePath in new[] { "SYSTEM\\CurrentControlSet\\Services\\bam\\State\\UserSettings\\" + ctx.Sid, "SYSTEM\\CurrentControlSet\\Services\\bam\\UserSettings\\" + ctx.Sid })
@@ -913,7 +913,7 @@ namespace WarpSentinel.Scan
                 if (!st.Opened) { s.Status = "skipped"; s.Note = "dziennik USN niedostępny"; return; }
 
                 var byDrive = new Dictionary<string, int> { { "exe", 0 }, { "dll", 0 }, { "jar", 0 }, { "ahk", 0 } };
-                long recent = Now() - 24 * 3600000L;
+                long recent = Now() - TimeText.DayMs;
                 var all = new List<UsnEntry>(dedup.Values);
                 foreach (UsnEntry r in all)
                 {
@@ -979,7 +979,7 @@ namespace WarpSentinel.Scan
 
         void SectionRecycle(Section s)
         {
-            long cutoff = Now() - 48L * 3600000;
+            long cutoff = Now() - 2 * TimeText.DayMs;
             int count = 0, other = 0;
             bool noDrive = false;
             var daysExts = new HashSet<string>(new[] { ".exe", ".jar", ".dll", ".ahk" });
@@ -1180,7 +1180,7 @@ namespace WarpSentinel.Scan
 
         void SectionMacros(Section s)
         {
-            long cutoff = Now() - 7L * 24 * 3600000;
+            long cutoff = Now() - 7 * TimeText.DayMs;
             DateTime deadline = DateTime.UtcNow.AddSeconds(30);
 
             bool ahkRunning = false;
@@ -1379,7 +1379,7 @@ namespace WarpSentinel.Scan
         bool TestJar(Section s, string path, JarStats stats, bool inModsDir, string forceWhere = "", string prefix = "")
         {
             stats.Jars++;
-            JarInfo info = JarInspector.ReadFile(path, FileAttr.IsCloudOnly, 134217728);
+            JarInfo info = JarInspector.ReadFile(path, FileAttr.IsCloudOnly, JarInspector.MaxBytes);
             string leaf = PathText.Leaf(path);
             string sha = "";
             if (inModsDir || sig.Sha256.Count > 0) sha = Sha(path, 128);
@@ -1479,7 +1479,7 @@ namespace WarpSentinel.Scan
                             {
                                 long? when = FileAttr.ModifiedMs(sub);
                                 string lvl = "cheat", detail = "folder klienta w folderze gry";
-                                if (!when.HasValue || when.Value < Now() - 30L * 24 * 3600000)
+                                if (!when.HasValue || when.Value < Now() - 30 * TimeText.DayMs)
                                 {
                                     lvl = "suspicious";
                                     detail = "folder klienta w folderze gry, bez zmian od ponad 30 dni";
@@ -1658,7 +1658,7 @@ namespace WarpSentinel.Scan
                 }
                 if (!unmodified)
                 {
-                    JarInfo info = JarInspector.ReadFile(jar, FileAttr.IsCloudOnly, 134217728);
+                    JarInfo info = JarInspector.ReadFile(jar, FileAttr.IsCloudOnly, JarInspector.MaxBytes);
                     if (info.Error == null)
                     {
                         foreach (JarHit h in JarInspector.Hits(sig, info, "", ""))
@@ -1805,7 +1805,7 @@ namespace WarpSentinel.Scan
                         if (File.Exists(agentPath))
                         {
                             agentSha = Sha(agentPath, 128);
-                            JarInfo info = JarInspector.ReadFile(agentPath, FileAttr.IsCloudOnly, 134217728);
+                            JarInfo info = JarInspector.ReadFile(agentPath, FileAttr.IsCloudOnly, JarInspector.MaxBytes);
                             if (info.Error == null)
                                 foreach (JarHit h in JarInspector.Hits(sig, info, PathText.Leaf(agentPath), agentSha))
                                 {
@@ -1953,7 +1953,7 @@ namespace WarpSentinel.Scan
                 foreach (string f in files)
                 {
                     long? m = FileAttr.ModifiedMs(f);
-                    if (!m.HasValue || m.Value < now - 7L * 24 * 3600000) continue;
+                    if (!m.HasValue || m.Value < now - 7 * TimeText.DayMs) continue;
                     string leaf = PathText.Leaf(f);
                     if (!leaf.StartsWith(".attach_pid", StringComparison.OrdinalIgnoreCase)) continue;
                     string pid = leaf.Substring(11);

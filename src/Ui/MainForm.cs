@@ -39,8 +39,8 @@ namespace WarpSentinel.Ui
         private volatile bool closing;
 
         // --- kod ---
-        private readonly char[] cells = new char[6];
-        private readonly double[] typedAt = new double[6];
+        private readonly char[] cells = new char[CheckCode.Length];
+        private readonly double[] typedAt = new double[CheckCode.Length];
         private int typed;
         private bool busy;
         private Card card = Card.None;
@@ -117,8 +117,8 @@ namespace WarpSentinel.Ui
                 string cd = CheckCode.Normalize(opt.Code);
                 if (CheckCode.IsValid(cd))
                 {
-                    for (int i = 0; i < 6; i++) { cells[i] = cd[i]; typedAt[i] = -10; }
-                    typed = 6;
+                    for (int i = 0; i < CheckCode.Length; i++) { cells[i] = cd[i]; typedAt[i] = -10; }
+                    typed = CheckCode.Length;
                 }
             }
         }
@@ -175,8 +175,8 @@ namespace WarpSentinel.Ui
             switch (view)
             {
                 case View.Code:
-                    if (!busy && typed < 6) Inv(Draw.Inflate(CellRect(typed), 6));   // ramka pulsuje
-                    for (int i = 0; i < 6; i++) if (t - typedAt[i] < 0.35) Inv(Draw.Inflate(CellRect(i), 2));
+                    if (!busy && typed < CheckCode.Length) Inv(Draw.Inflate(CellRect(typed), 6));   // ramka pulsuje
+                    for (int i = 0; i < CheckCode.Length; i++) if (t - typedAt[i] < 0.35) Inv(Draw.Inflate(CellRect(i), 2));
                     if (t - shakeAt < 0.7) Inv(Draw.Inflate(cardRect, 10));
                     break;
 
@@ -229,7 +229,7 @@ namespace WarpSentinel.Ui
 
         private void TypeChar(char ch)
         {
-            if (typed >= 6) return;
+            if (typed >= CheckCode.Length) return;
             if (card == Card.BadCode || card == Card.Expired || card == Card.TooMany || card == Card.Server || card == Card.Limit) card = Card.None;
             cells[typed] = ch; typedAt[typed] = T; typed++;
             Invalidate();
@@ -244,7 +244,7 @@ namespace WarpSentinel.Ui
 
         private void ClearCode()
         {
-            for (int i = 0; i < 6; i++) cells[i] = '\0';
+            for (int i = 0; i < CheckCode.Length; i++) cells[i] = '\0';
             typed = 0;
             Invalidate();
         }
@@ -259,7 +259,7 @@ namespace WarpSentinel.Ui
             {
                 // Bez pełnego kodu: poprawny początek (krótszy niż 6 znaków) zostaje wpisany, a w innym razie podpowiedź.
                 string c = CheckCode.Normalize(text);
-                bool partial = c.Length > 0 && c.Length < 6;
+                bool partial = c.Length > 0 && c.Length < CheckCode.Length;
                 foreach (char ch in c) partial &= CheckCode.IsChar(ch);
                 if (!partial)
                 {
@@ -284,7 +284,7 @@ namespace WarpSentinel.Ui
             string h = "";
             if (view == View.Code)
             {
-                if (Hit(startRect, e.Location) && typed == 6 && !busy) h = "start";
+                if (Hit(startRect, e.Location) && typed == CheckCode.Length && !busy) h = "start";
                 else if (Hit(pasteRect, e.Location) && !busy) h = "paste";
                 else if (Hit(cardButtonRect, e.Location)) h = "card";
                 else if (Hit(linkRect, e.Location)) h = "link";
@@ -385,7 +385,7 @@ namespace WarpSentinel.Ui
 
         private void StartWithCode()
         {
-            if (busy || typed < 6) return;
+            if (busy || typed < CheckCode.Length) return;
             string code = new string(cells);
             busy = true;
             if (card != Card.Resend) card = Card.None;
@@ -619,7 +619,7 @@ namespace WarpSentinel.Ui
                             {
                                 string scope = Json.Str(q, "scope") ?? "";
                                 res = FileSearch.Find(Json.Str(q, "kind") ?? "", Json.Str(q, "phrase") ?? "", scope,
-                                    Scanner.SearchRoots(ctx, scope), privacy, hasher, 200, 60);
+                                    Scanner.SearchRoots(ctx, scope), privacy, hasher, FileSearch.MaxResults, FileSearch.Seconds);
                             }
                             catch { res = new SearchOutcome { Status = "error", Note = "błąd wyszukiwania" }; }
 
@@ -716,7 +716,7 @@ namespace WarpSentinel.Ui
                 Draw.StrokeRound(g, ph ? Theme.Cyan : Theme.CyanLine, X(1), pasteRect, X(12));
                 Draw.Text(g, pasteText, fSmall, busy ? Theme.Muted : Theme.Cyan, pasteRect.X + X(10), pasteRect.Y + (pasteRect.Height - Draw.Measure(g, pasteText, fSmall).Height) / 2);
             }
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CheckCode.Length; i++)
             {
                 RectangleF r = CellRect(i);
                 if (!Vis(clip, Draw.Inflate(r, 6))) continue;
@@ -758,7 +758,7 @@ namespace WarpSentinel.Ui
             startRect = D(Pad, StartY, 448, 48);
             if (Vis(clip, startRect))
             {
-                bool active = typed == 6 && !busy;
+                bool active = typed == CheckCode.Length && !busy;
                 if (active)
                 {
                     Draw.FillRound(g, hover == "start" ? Theme.CyanHover : Theme.Cyan, startRect, X(12));
