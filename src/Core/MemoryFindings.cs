@@ -23,11 +23,11 @@ namespace WarpSentinel.Core
         {
             foreach (var pp in r.PrivatePe)
             {
-                string @where = pp.Header == pp.AllocBase ? "" : " (nagłówek pod " + Mem.Hex(pp.Header) + ")";
+                string where = pp.Header == pp.AllocBase ? "" : " (nagłówek pod " + Mem.Hex(pp.Header) + ")";
                 s.Add(new Finding
                 {
                     Kind = KindPrivatePe, Name = Mem.Hex(pp.AllocBase), Level = "suspicious", Where = "minecraft", Sig = "generic",
-                    Detail = t.Text + ": kod wykonywalny w pamięci prywatnej z nagłówkiem PE – biblioteka bez pliku, spoza listy bibliotek procesu; " + pp.Pe.Describe() + "; alokacja " + Mem.SizeText(pp.Committed) + @where + ", regionów wykonywalnych: " + pp.ExecRegions + ", ochrona " + Mem.ProtectText(pp.ExecProtect),
+                    Detail = t.Text + ": kod wykonywalny w pamięci prywatnej z nagłówkiem PE – biblioteka bez pliku, spoza listy bibliotek procesu; " + pp.Pe.Describe() + "; alokacja " + Mem.SizeText(pp.Committed) + where + ", regionów wykonywalnych: " + pp.ExecRegions + ", ochrona " + Mem.ProtectText(pp.ExecProtect),
                 });
             }
             foreach (var h in r.Hidden)

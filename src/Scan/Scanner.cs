@@ -275,7 +275,7 @@ namespace WarpSentinel.Scan
                 {
                     var j = Json.Parse(File.ReadAllText(f, Encoding.UTF8));
                     JsonObj profiles = Json.Field(j, "profiles") as JsonObj;
-                    if (profiles != null) foreach (var kv1 in profiles) AddRoot(roots, Json.Str(kv1.Value, "gameDir"));
+                    if (profiles != null) foreach (var kv in profiles) AddRoot(roots, Json.Str(kv.Value, "gameDir"));
                 }
             }
             catch (Exception) { }
@@ -432,8 +432,8 @@ namespace WarpSentinel.Scan
                 foreach (string d in importantDirs)
                     foreach (string f in FilesLimited(d, 2, exts, 5000, deadline))
                     {
-                        long? per = td.PrefetchRun(PathText.Leaf(f));
-                        if (per.HasValue && per.Value >= dayAgo) AddRunCand(map, f, per.Value, "Prefetch, po nazwie");
+                        long? ran = td.PrefetchRun(PathText.Leaf(f));
+                        if (ran.HasValue && ran.Value >= dayAgo) AddRunCand(map, f, ran.Value, "Prefetch, po nazwie");
                     }
             }
 
@@ -457,21 +457,21 @@ namespace WarpSentinel.Scan
             }
             long? gameStartLimit = ctx.GameStartMs();
             Traces.StableSortDesc(cands, x => x.Run ?? 0);
-            int checkedn = 0, unsignedn = 0, shownCs = 0;
-            bool timedOutc = false;
+            int checkedCount = 0, unsignedCount = 0, hashedCount = 0;
+            bool timedOut = false;
             DateTime now = DateTime.Now;
             foreach (RunCand c in cands)
             {
-                if (checkedn >= 150) break;
-                if (DateTime.UtcNow > deadline) { timedOutc = true; break; }
-                checkedn++;
+                if (checkedCount >= 150) break;
+                if (DateTime.UtcNow > deadline) { timedOut = true; break; }
+                checkedCount++;
                 // Samego siebie rozpoznaje się po skrócie pliku
                 if (PathText.Leaf(c.Path).StartsWith("WarpSentinel", StringComparison.OrdinalIgnoreCase)
                     && string.Equals(Sha(c.Path, 32), exeSha, StringComparison.OrdinalIgnoreCase)) continue;
                 FileSig sg = pl.Signature(c.Path);
                 if (sg.Status != "NotSigned" && sg.Status != "Bad" && sg.Status != "Untrusted") continue;
-                unsignedn++;
-                if (unsignedn > 40) continue;
+                unsignedCount++;
+                if (unsignedCount > 40) continue;
                 string detail = "uruchomiony " + TimeText.Short(c.Run, now);
                 if (c.Src.Length > 0) detail += " (" + c.Src + ")";
                 if (c.Running) detail += ", działa teraz";
@@ -480,13 +480,13 @@ namespace WarpSentinel.Scan
                 if (scopeName.Length > 0) detail += "; " + scopeName;
                 if (gameStartLimit.HasValue && c.Run.HasValue && c.Run.Value >= gameStartLimit.Value) detail += "; UWAGA: uruchomiony po starcie gry (" + TimeText.Short(gameStartLimit, now) + ")";
                 string sha = "";
-                if (shownCs < 25) { shownCs++; sha = Sha(c.Path, 32); }
+                if (hashedCount < 25) { hashedCount++; sha = Sha(c.Path, 32); }
                 s.Add(new Finding { Kind = "unsigned_recent", Name = PathText.Leaf(c.Path), Raw = c.Path, Detail = detail,
                     Level = "suspicious", Where = ctx.Where(c.Path), Time = FileAttr.ModifiedMs(c.Path), LastRun = c.Run, Sha256 = sha, Sig = "generic" });
             }
-            string n = "niepodpisanych programów z ostatniej doby: " + unsignedn + " (sprawdzonych podpisów: " + checkedn + ")";
-            if (unsignedn > 40) n += " - pokazano 40 najnowszych";
-            if (timedOutc) n += " - przerwano po limicie czasu";
+            string n = "niepodpisanych programów z ostatniej doby: " + unsignedCount + " (sprawdzonych podpisów: " + checkedCount + ")";
+            if (unsignedCount > 40) n += " - pokazano 40 najnowszych";
+            if (timedOut) n += " - przerwano po limicie czasu";
             s.AddNote(n);
         }
 
@@ -912,7 +912,7 @@ namespace WarpSentinel.Scan
                 }
                 if (!st.Opened) { s.Status = "skipped"; s.Note = "dziennik USN niedostępny"; return; }
 
-                var byDrive = new Dictionary<string, int> { { "exe", 0 }, { "dll", 0 }, { "jar", 0 }, { "ahk", 0 } };
+                var byExt = new Dictionary<string, int> { { "exe", 0 }, { "dll", 0 }, { "jar", 0 }, { "ahk", 0 } };
                 long recent = Now() - TimeText.DayMs;
                 var all = new List<UsnEntry>(dedup.Values);
                 foreach (UsnEntry r in all)
@@ -956,12 +956,12 @@ namespace WarpSentinel.Scan
                     else if (where == "minecraft" && r.NeedPath && !LauncherManaged.IsMatch(r.Full))
                         s.Add(new Finding { Kind = kind, Name = r.Name, Raw = r.Full, Detail = detail + "; w folderze gry", Level = "suspicious",
                             Where = where, Time = r.Time, Deleted = true, Sig = "generic" });
-                    else byDrive[r.Ext.Substring(1)]++;
+                    else byExt[r.Ext.Substring(1)]++;
                 }
                 td.UsnRecords.AddRange(dedup.Values);
                 string n = "dysków: " + string.Join(" ", vols) + ", wpisów usunięć i zmian nazw: " + st.Records;
-                if (byDrive["exe"] + byDrive["dll"] + byDrive["jar"] > 0)
-                    n += ", spoza folderów gry: " + byDrive["exe"] + " .exe, " + byDrive["dll"] + " .dll, " + byDrive["jar"] + " .jar (bez nazw poza programami z ostatniej doby)";
+                if (byExt["exe"] + byExt["dll"] + byExt["jar"] > 0)
+                    n += ", spoza folderów gry: " + byExt["exe"] + " .exe, " + byExt["dll"] + " .dll, " + byExt["jar"] + " .jar (bez nazw poza programami z ostatniej doby)";
                 if (st.TimedOut) { s.Status = "skipped"; n = "przerwano po " + 100 + " s (limit czasu), wyniki częściowe; " + n; }
                 s.Note = n;
             }
@@ -1157,9 +1157,9 @@ namespace WarpSentinel.Scan
                         double? delta = null;
                         try
                         {
-                            DateTime nw = DateTime.Parse(Fraction.Replace(EventData(xml, "NewTime"), "$1"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                            DateTime old = DateTime.Parse(Fraction.Replace(EventData(xml, "PreviousTime"), "$1"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                            delta = Math.Round((nw - old).TotalMinutes, 1);
+                            DateTime newTime = DateTime.Parse(Fraction.Replace(EventData(xml, "NewTime"), "$1"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                            DateTime oldTime = DateTime.Parse(Fraction.Replace(EventData(xml, "PreviousTime"), "$1"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                            delta = Math.Round((newTime - oldTime).TotalMinutes, 1);
                         }
                         catch (Exception) { delta = null; }
                         if (delta.HasValue && Math.Abs(delta.Value) < 2) continue;
@@ -1213,7 +1213,7 @@ namespace WarpSentinel.Scan
                         Label = "AutoHotkey", Level = "suspicious", LastRun = lastAhk, Sig = "generic" });
             }
 
-            int lookATH = 0;
+            int ahkScripts = 0;
             var ahkExts = new HashSet<string>(new[] { ".ahk", ".ah2" });
             foreach (string root in new[] { ctx.Desktop, ctx.Downloads, ctx.Documents })
             {
@@ -1223,8 +1223,8 @@ namespace WarpSentinel.Scan
                     long? m = FileAttr.ModifiedMs(f);
                     if (m.HasValue && m.Value >= cutoff)
                     {
-                        lookATH++;
-                        if (lookATH > 30) break;
+                        ahkScripts++;
+                        if (ahkScripts > 30) break;
                         s.Add(new Finding { Kind = "ahk", Name = PathText.Leaf(f), Raw = f, Detail = "skrypt AutoHotkey zmieniony w ostatnich 7 dniach",
                             Label = "Skrypt AutoHotkey", Level = "suspicious", Where = ctx.Where(f), Time = m, Sig = "generic" });
                     }
@@ -1232,7 +1232,7 @@ namespace WarpSentinel.Scan
             }
 
             string pf = Env("ProgramFiles"), pf86 = Env("ProgramFiles(x86)");
-            var opsoft = new[] {
+            var mouseApps = new[] {
                 new { Name = "Logitech G HUB", Procs = new[] { "lghub", "lghub_agent" }, Dirs = new[] { PathText.Combine(pf, "LGHUB") } },
                 new { Name = "Logitech Gaming Software", Procs = new[] { "LCore" }, Dirs = new[] { PathText.Combine(pf, "Logitech Gaming Software") } },
                 new { Name = "Razer Synapse", Procs = new[] { "Razer Synapse 3", "Razer Synapse", "RazerAppEngine" }, Dirs = new[] { PathText.Combine(pf86, "Razer\\Synapse3"), PathText.Combine(pf, "Razer\\RazerAppEngine") } },
@@ -1240,13 +1240,13 @@ namespace WarpSentinel.Scan
             };
             var running = new HashSet<string>(StringComparer.Ordinal);
             foreach (ProcInfo p in ctx.AllProcs) if (p.Name.Length > 0) running.Add(Regex.Replace(p.Name, "\\.exe$", "", RegexOptions.IgnoreCase).ToLowerInvariant());
-            foreach (var sw in opsoft)
+            foreach (var app in mouseApps)
             {
-                bool procRun = sw.Procs.Any(pn => running.Contains(pn.ToLowerInvariant()));
-                bool dir = sw.Dirs.Any(d => d.Length > 0 && Directory.Exists(d));
+                bool procRun = app.Procs.Any(pn => running.Contains(pn.ToLowerInvariant()));
+                bool dir = app.Dirs.Any(d => d.Length > 0 && Directory.Exists(d));
                 if (procRun || dir)
-                    s.Add(new Finding { Kind = "mouse_software", Name = sw.Name, Detail = "program myszki z makrami – poproś o pokazanie ustawionych makr" + (procRun ? " (uruchomiony)" : " (zainstalowany)"),
-                        Label = sw.Name, Level = "suspicious", Sig = "generic" });
+                    s.Add(new Finding { Kind = "mouse_software", Name = app.Name, Detail = "program myszki z makrami – poproś o pokazanie ustawionych makr" + (procRun ? " (uruchomiony)" : " (zainstalowany)"),
+                        Label = app.Name, Level = "suspicious", Sig = "generic" });
             }
         }
 
@@ -1571,8 +1571,8 @@ namespace WarpSentinel.Scan
                 }
             }
             var argv = new List<string>();
-            string mca = Json.Str(j, "minecraftArguments");
-            if (!string.IsNullOrEmpty(mca)) foreach (string a in mca.Split(' ')) if (a.Length > 0) argv.Add(a);
+            string minecraftArguments = Json.Str(j, "minecraftArguments");
+            if (!string.IsNullOrEmpty(minecraftArguments)) foreach (string a in minecraftArguments.Split(' ')) if (a.Length > 0) argv.Add(a);
             JsonObj arguments = Json.Field(j, "arguments") as JsonObj;
             if (arguments != null)
             {
@@ -1620,16 +1620,16 @@ namespace WarpSentinel.Scan
             {
                 string name = Json.Str(lib, "name");
                 if (string.IsNullOrEmpty(name)) continue;
-                string[] parts4 = name.Split(':');
-                if (parts4.Length < 2) continue;
-                string prefix = parts4[0].Replace('.', '/') + "/" + parts4[1] + "/";
+                string[] coords = name.Split(':');
+                if (coords.Length < 2) continue;
+                string prefix = coords[0].Replace('.', '/') + "/" + coords[1] + "/";
                 SigEntry e = null;
                 foreach (SigEntry pk in sig.Packages)
                     if (prefix.StartsWith(pk.Value, StringComparison.OrdinalIgnoreCase)) { e = pk; break; }
-                if (e == null) sig.ModIds.TryGetValue(parts4[1].ToLowerInvariant(), out e);
+                if (e == null) sig.ModIds.TryGetValue(coords[1].ToLowerInvariant(), out e);
                 if (e != null)
                 {
-                    parts.Add("biblioteka: " + parts4[0] + ":" + parts4[1]);
+                    parts.Add("biblioteka: " + coords[0] + ":" + coords[1]);
                     if (level != "cheat") { level = e.Level; label = e.Label; sigKind = "package"; }
                 }
             }
@@ -1847,12 +1847,12 @@ namespace WarpSentinel.Scan
                 }
                 List<string> mods = ModulesOf(gi.Pid);
                 if (mods == null) { notes.Add("moduły procesu gry niedostępne"); continue; }
-                foreach (string m0 in mods)
+                foreach (string modulePath in mods)
                 {
                     checkedMods++;
-                    string leaf = PathText.Leaf(m0), low = leaf.ToLowerInvariant();
-                    bool isWin = winRoot.Length > 0 && m0.StartsWith(winRoot, StringComparison.OrdinalIgnoreCase);
-                    bool isLib = libBase.Length > 1 && m0.StartsWith(libBase, StringComparison.OrdinalIgnoreCase);
+                    string leaf = PathText.Leaf(modulePath), low = leaf.ToLowerInvariant();
+                    bool isWin = winRoot.Length > 0 && modulePath.StartsWith(winRoot, StringComparison.OrdinalIgnoreCase);
+                    bool isLib = libBase.Length > 1 && modulePath.StartsWith(libBase, StringComparison.OrdinalIgnoreCase);
                     if (!isWin)
                     {
                         string agentNote = "";
@@ -1861,7 +1861,7 @@ namespace WarpSentinel.Scan
                         else if (low == "attach.dll") agentNote = "gra używa mechanizmu dołączania Javy (Attach API) - tak wczytują agentów programy wstrzykujące kod";
                         if (agentNote.Length > 0)
                         {
-                            s.Add(new Finding { Kind = "java_attach", Name = leaf, Raw = m0, Detail = agentNote, Level = "suspicious",
+                            s.Add(new Finding { Kind = "java_attach", Name = leaf, Raw = modulePath, Detail = agentNote, Level = "suspicious",
                                 Where = "minecraft", LastRun = start, Sig = "generic" });
                             continue;
                         }
@@ -1869,30 +1869,30 @@ namespace WarpSentinel.Scan
                     NameHit nh = sig.FindName(leaf);
                     if (nh != null)
                     {
-                        s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = m0, Detail = "biblioteka wczytana do procesu gry; nazwa z listy zespołu",
-                            Label = nh.Label, Level = nh.Level, Where = "minecraft", LastRun = start, Sha256 = Sha(m0, 64), Sig = "generic" });
+                        s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = modulePath, Detail = "biblioteka wczytana do procesu gry; nazwa z listy zespołu",
+                            Label = nh.Label, Level = nh.Level, Where = "minecraft", LastRun = start, Sha256 = Sha(modulePath, 64), Sig = "generic" });
                         continue;
                     }
                     if (!isWin && sig.Sha256.Count > 0 && shaBudget > 0)
                     {
                         shaBudget--;
-                        string sha = Sha(m0, 64);
+                        string sha = Sha(modulePath, 64);
                         SigEntry e;
                         if (sha.Length > 0 && sig.Sha256.TryGetValue(sha, out e))
                         {
-                            s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = m0, Detail = "biblioteka wczytana do procesu gry; skrót pliku z listy zespołu",
+                            s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = modulePath, Detail = "biblioteka wczytana do procesu gry; skrót pliku z listy zespołu",
                                 Label = e.Label, Level = e.Level, Where = "minecraft", LastRun = start, Sha256 = sha, Sig = "sha256" });
                             continue;
                         }
                     }
                     if (isWin || isLib) continue;
-                    string prob = Traces.GameDllProblem(m0, leaf, ctx, pl, dirs, overlayDirs, launcherDirs);
+                    string prob = Traces.GameDllProblem(modulePath, leaf, ctx, pl, dirs, overlayDirs, launcherDirs);
                     if (prob == null) continue;
                     dlls++;
-                    bool exists = File.Exists(m0);
-                    s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = m0, Detail = "biblioteka w procesie gry spoza Windows, Javy, launchera i znanych nakładek; " + prob,
-                        Level = "suspicious", Where = "minecraft", Time = FileAttr.ModifiedMs(m0), LastRun = start,
-                        Deleted = !exists, Sha256 = exists ? Sha(m0, 64) : "", Sig = "generic" });
+                    bool exists = File.Exists(modulePath);
+                    s.Add(new Finding { Kind = "game_dll", Name = leaf, Raw = modulePath, Detail = "biblioteka w procesie gry spoza Windows, Javy, launchera i znanych nakładek; " + prob,
+                        Level = "suspicious", Where = "minecraft", Time = FileAttr.ModifiedMs(modulePath), LastRun = start,
+                        Deleted = !exists, Sha256 = exists ? Sha(modulePath, 64) : "", Sig = "generic" });
                 }
             }
 
@@ -1995,11 +1995,11 @@ namespace WarpSentinel.Scan
                 string subject = Jvm.IsJava(p.Name) ? Jvm.LaunchTarget(p.Cmd) : p.Exe;
                 if (string.IsNullOrEmpty(subject)) continue;
                 if (Traces.LauncherFile.IsMatch(PathText.Leaf(subject))) continue;
-                bool volume;
-                try { volume = Path.IsPathRooted(subject); }
-                catch (Exception) { volume = false; }
+                bool rooted;
+                try { rooted = Path.IsPathRooted(subject); }
+                catch (Exception) { rooted = false; }
                 string pscope = "";
-                if (volume)
+                if (rooted)
                 {
                     if (ctx.Where(subject) == "minecraft") continue;
                     pscope = ctx.UserScope(subject);
@@ -2010,7 +2010,7 @@ namespace WarpSentinel.Scan
                 string detail = "inna Java działa teraz obok gry";
                 detail += pscope.Length > 0 ? " (" + ScanContext.ScopeName(pscope) + ")" : " (ścieżka względna)";
                 detail += " - tak dołączają się do gry programy wstrzykujące kod";
-                s.Add(new Finding { Kind = "java_attach", Name = PathText.Leaf(subject), Raw = volume ? subject : "", Detail = detail, Level = "suspicious", Where = "elsewhere", LastRun = start, Sig = "generic" });
+                s.Add(new Finding { Kind = "java_attach", Name = PathText.Leaf(subject), Raw = rooted ? subject : "", Detail = detail, Level = "suspicious", Where = "elsewhere", LastRun = start, Sig = "generic" });
             }
         }
 
