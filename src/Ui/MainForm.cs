@@ -31,7 +31,7 @@ namespace WarpSentinel.Ui
         private readonly Options opt;
         private readonly ScanContext ctx;
         private readonly float S;                  // współczynnik DPI
-        private readonly Font fBody, fSmall, fSmall13, fSemi15, fSemi14, fTitle, fTitle22, fTitle26, fSub16, fMono, fMonoSmall, fBold13;
+        private readonly Font fBody, fSmall, fSmall14, fSemi16, fSemi14, fTitle, fTitle22, fTitle26, fSub16, fMono, fMonoSmall, fSemi13;
         private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 40 };
         private readonly ToolTip tip = new ToolTip();
 
@@ -71,7 +71,7 @@ namespace WarpSentinel.Ui
         private bool retryAllowed;        // wolno ponowić wysyłanie (jest sesja i wynik)
         private int hitCheat, hitSusp, deepCount;
         private string reportPath = "";
-        private RectangleF btn1Rect, btn2Rect;
+        private RectangleF actionRect, closeRect;
         private ScanSession session;
         private ScanResult result;
         private Privacy privacy;
@@ -100,8 +100,8 @@ namespace WarpSentinel.Ui
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             try { Icon = Icon.ExtractAssociatedIcon(SelfFile.Path); } catch { }
 
-            fBody = F("Segoe UI", 15); fSmall = F("Segoe UI", 13); fSmall13 = F("Segoe UI", 14); fBold13 = F("Segoe UI Semibold", 13);
-            fSemi14 = F("Segoe UI Semibold", 14); fSemi15 = F("Segoe UI Semibold", 16); fSub16 = F("Segoe UI", 16);
+            fBody = F("Segoe UI", 15); fSmall = F("Segoe UI", 13); fSmall14 = F("Segoe UI", 14); fSemi13 = F("Segoe UI Semibold", 13);
+            fSemi14 = F("Segoe UI Semibold", 14); fSemi16 = F("Segoe UI Semibold", 16); fSub16 = F("Segoe UI", 16);
             fTitle = F("Segoe UI Semibold", 24); fTitle22 = F("Segoe UI Semibold", 22); fTitle26 = F("Segoe UI Semibold", 26);
             fMono = F("Consolas", 28, FontStyle.Bold); fMonoSmall = F("Consolas", 12);
 
@@ -143,10 +143,10 @@ namespace WarpSentinel.Ui
             {
                 int on = 1;
                 Native.DwmSetWindowAttribute(Handle, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, ref on, 4);
-                int c1 = Theme.ColorRef(Theme.TitleBar), c2 = Theme.ColorRef(Theme.Muted), c3 = Theme.ColorRef(Theme.Line);
-                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_CAPTION_COLOR, ref c1, 4);
-                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_TEXT_COLOR, ref c2, 4);
-                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_BORDER_COLOR, ref c3, 4);
+                int captionColor = Theme.ColorRef(Theme.TitleBar), textColor = Theme.ColorRef(Theme.Muted), borderColor = Theme.ColorRef(Theme.Line);
+                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_CAPTION_COLOR, ref captionColor, 4);
+                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_TEXT_COLOR, ref textColor, 4);
+                Native.DwmSetWindowAttribute(Handle, Native.DWMWA_BORDER_COLOR, ref borderColor, 4);
             }
             catch { }
         }
@@ -292,8 +292,8 @@ namespace WarpSentinel.Ui
             }
             else if (view == View.End)
             {
-                if (Hit(btn1Rect, e.Location)) h = "btn1";
-                else if (Hit(btn2Rect, e.Location)) h = "btn2";
+                if (Hit(actionRect, e.Location)) h = "action";
+                else if (Hit(closeRect, e.Location)) h = "close";
             }
             Cursor = h.Length > 0 ? Cursors.Hand : Cursors.Default;
             if (h != hover)
@@ -324,8 +324,8 @@ namespace WarpSentinel.Ui
             }
             else if (view == View.End)
             {
-                if (Hit(btn1Rect, e.Location)) EndButton1();
-                else if (Hit(btn2Rect, e.Location)) Close();
+                if (Hit(actionRect, e.Location)) EndAction();
+                else if (Hit(closeRect, e.Location)) Close();
             }
         }
 
@@ -536,7 +536,7 @@ namespace WarpSentinel.Ui
             if (session != null && result != null) SendReport();
         }
 
-        private void EndButton1()
+        private void EndAction()
         {
             if (endKind == EndKind.Failed && retryAllowed) { RetrySend(); return; }
             if (endKind == EndKind.Test && reportPath.Length > 0)
@@ -675,7 +675,7 @@ namespace WarpSentinel.Ui
             if (disposing)
             {
                 timer.Dispose(); tip.Dispose();
-                foreach (Font f in new[] { fBody, fSmall, fSmall13, fSemi15, fSemi14, fTitle, fTitle22, fTitle26, fSub16, fMono, fMonoSmall, fBold13 }) f?.Dispose();
+                foreach (Font f in new[] { fBody, fSmall, fSmall14, fSemi16, fSemi14, fTitle, fTitle22, fTitle26, fSub16, fMono, fMonoSmall, fSemi13 }) f?.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -699,14 +699,14 @@ namespace WarpSentinel.Ui
             // info kafelek; przy ponownym wysłaniu – wyjaśnienie
             if (Vis(clip, D(Pad, 96, 448, 90)))
             {
-                if (result != null) Draw.Paragraph(g, ResendInfo, fSmall13, Theme.Amber, X(Pad), X(100), X(448), X(21), false);
+                if (result != null) Draw.Paragraph(g, ResendInfo, fSmall14, Theme.Amber, X(Pad), X(100), X(448), X(21), false);
                 else PaintInfo(g);
             }
 
             // pole kodu
             if (Vis(clip, D(Pad, 196, 448, 26)))
             {
-                Draw.Text(g, "Kod od sprawdzającego", fSemi15, Theme.Text, X(Pad), X(198));
+                Draw.Text(g, "Kod od sprawdzającego", fSemi16, Theme.Text, X(Pad), X(198));
                 RectangleF cr = CellsRect();
                 const string pasteText = "Wklej kod  Ctrl+V";
                 float pw = X(10) + Draw.Measure(g, pasteText, fSmall).Width + X(10);
@@ -770,8 +770,8 @@ namespace WarpSentinel.Ui
                 }
                 Color tc = active ? Theme.Bg : (busy ? Theme.Cyan : Theme.Muted);
                 string caption = busy ? "Łączę z selvitia.example…" : result != null ? "Wyślij wynik" : "Rozpocznij sprawdzanie";
-                SizeF tSz = Draw.Measure(g, caption, fSemi15);
-                Draw.Text(g, caption, fSemi15, tc, startRect.X + (startRect.Width - tSz.Width) / 2, startRect.Y + (startRect.Height - tSz.Height) / 2);
+                SizeF tSz = Draw.Measure(g, caption, fSemi16);
+                Draw.Text(g, caption, fSemi16, tc, startRect.X + (startRect.Width - tSz.Width) / 2, startRect.Y + (startRect.Height - tSz.Height) / 2);
             }
 
             // kafelek komunikatu
@@ -785,8 +785,8 @@ namespace WarpSentinel.Ui
                 x += Pill(g, x, y, "Wersja 1.2.0", fSmall, Theme.Muted, Theme.Panel, 0) + X(8);
                 string sha = SelfFile.Sha256.ToUpperInvariant();
                 string shaShort = sha.Substring(0, 4) + "…" + sha.Substring(sha.Length - 4);
-                float w4 = Pill(g, x, y, shaShort, fMonoSmall, hover == "hash" ? Theme.Text : Theme.Muted, Theme.Panel, 0);
-                hashRect = new RectangleF(x, y, w4, X(24));
+                float hashW = Pill(g, x, y, shaShort, fMonoSmall, hover == "hash" ? Theme.Text : Theme.Muted, Theme.Panel, 0);
+                hashRect = new RectangleF(x, y, hashW, X(24));
             }
         }
 
@@ -794,19 +794,19 @@ namespace WarpSentinel.Ui
         {
             float x = X(Pad), y = X(100), w = X(448), lh = X(21);
             string pre = "Sprawdza mody i klienty Minecrafta oraz programy na komputerze; sprawdzający może też wyszukać pliki. Wynik widzi tylko zespół SelviTia. Zasady";
-            var lines = Draw.Wrap(g, pre, fSmall13, w);
+            var lines = Draw.Wrap(g, pre, fSmall14, w);
             for (int i = 0; i < lines.Count; i++, y += lh)
             {
                 string l = lines[i];
                 bool last = i == lines.Count - 1;
-                if (!last || !l.EndsWith("Zasady")) { Draw.Text(g, l, fSmall13, Theme.Muted, x, y); continue; }
+                if (!last || !l.EndsWith("Zasady")) { Draw.Text(g, l, fSmall14, Theme.Muted, x, y); continue; }
                 // Ostatni wiersz kończy się odnośnikiem „Zasady”.
                 string head = l.Substring(0, l.Length - "Zasady".Length);
-                if (head.Length > 0) Draw.Text(g, head, fSmall13, Theme.Muted, x, y);
-                float w0 = head.Length > 0 ? Draw.Measure(g, head, fSmall13).Width : 0;
-                float wz = Draw.Measure(g, "Zasady", fSmall13).Width;
+                if (head.Length > 0) Draw.Text(g, head, fSmall14, Theme.Muted, x, y);
+                float w0 = head.Length > 0 ? Draw.Measure(g, head, fSmall14).Width : 0;
+                float wz = Draw.Measure(g, "Zasady", fSmall14).Width;
                 Color lc = hover == "link" ? Theme.CyanHover : Theme.Cyan;
-                Draw.Text(g, "Zasady", fSmall13, lc, x + w0, y);
+                Draw.Text(g, "Zasady", fSmall14, lc, x + w0, y);
                 linkRect = new RectangleF(x + w0, y, wz, lh);
                 if (hover == "link") using (var p = new Pen(lc, X(1))) g.DrawLine(p, x + w0, y + X(18), x + w0 + wz, y + X(18));
             }
@@ -820,7 +820,7 @@ namespace WarpSentinel.Ui
             Draw.FillRound(g, bg, r, X(12));
             float tx = x + X(10);
             if (icon == 1) Draw.Tick(g, fg, X(1.6f), new PointF(tx + X(1), y + X(12.5f)), new PointF(tx + X(4), y + X(15.5f)), new PointF(tx + X(10), y + X(8.5f)), 1);
-            if (icon == 2) Draw.Text(g, "!", fBold13, fg, tx + X(2), y + X(4));
+            if (icon == 2) Draw.Text(g, "!", fSemi13, fg, tx + X(2), y + X(4));
             Draw.Text(g, text, f, fg, tx + iconW, y + (X(24) - Draw.Measure(g, text, f).Height) / 2);
             return w;
         }
@@ -934,7 +934,7 @@ namespace WarpSentinel.Ui
                 }
             }
 
-            if (Vis(clip, D(0, 558, W, 30))) Draw.TextCentered(g, footer, fSmall13, Theme.Muted, X(W / 2), X(564));
+            if (Vis(clip, D(0, 558, W, 30))) Draw.TextCentered(g, footer, fSmall14, Theme.Muted, X(W / 2), X(564));
         }
 
         private void PaintEnd(Graphics g, Rectangle clip)
@@ -943,16 +943,16 @@ namespace WarpSentinel.Ui
             Color accent = endKind == EndKind.Failed ? Theme.Amber : Theme.Green;
 
             // odznaka: pop
-            float cx = X(W / 2), cy = X(94), worR = X(46);
+            float cx = X(W / 2), cy = X(94), badgeR = X(46);
             double k = local % 2.0 / 2.0;
             if (k < 0.7)
             {
                 double pk = k / 0.7;
                 float extra = X((float)(18 * pk));
-                using (var b = new SolidBrush(Theme.A(accent, 0.45 * (1 - pk)))) g.FillEllipse(b, cx - worR - extra, cy - worR - extra, (worR + extra) * 2, (worR + extra) * 2);
-                using (var b = new SolidBrush(Theme.Bg)) g.FillEllipse(b, cx - worR, cy - worR, worR * 2, worR * 2);
+                using (var b = new SolidBrush(Theme.A(accent, 0.45 * (1 - pk)))) g.FillEllipse(b, cx - badgeR - extra, cy - badgeR - extra, (badgeR + extra) * 2, (badgeR + extra) * 2);
+                using (var b = new SolidBrush(Theme.Bg)) g.FillEllipse(b, cx - badgeR, cy - badgeR, badgeR * 2, badgeR * 2);
             }
-            using (var p = new Pen(accent, X(3))) g.DrawEllipse(p, cx - worR + X(1.5f), cy - worR + X(1.5f), worR * 2 - X(3), worR * 2 - X(3));
+            using (var p = new Pen(accent, X(3))) g.DrawEllipse(p, cx - badgeR + X(1.5f), cy - badgeR + X(1.5f), badgeR * 2 - X(3), badgeR * 2 - X(3));
             if (endKind == EndKind.Failed)
             {
                 using (var p = new Pen(accent, X(4)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
@@ -964,8 +964,8 @@ namespace WarpSentinel.Ui
             else
             {
                 // ptaszek 44 px w odznace
-                float b2 = X(44) / 24f, ox2 = cx - X(22), oy2 = cy - X(22);
-                Draw.Tick(g, accent, 2.6f * b2, new PointF(ox2 + 5 * b2, oy2 + 12.5f * b2), new PointF(ox2 + 9.5f * b2, oy2 + 17 * b2), new PointF(ox2 + 19 * b2, oy2 + 7.5f * b2), Draw.EaseOut((local - 0.2) / 0.6));
+                float unit = X(44) / 24f, ox = cx - X(22), oy = cy - X(22);
+                Draw.Tick(g, accent, 2.6f * unit, new PointF(ox + 5 * unit, oy + 12.5f * unit), new PointF(ox + 9.5f * unit, oy + 17 * unit), new PointF(ox + 19 * unit, oy + 7.5f * unit), Draw.EaseOut((local - 0.2) / 0.6));
             }
 
             string title = endKind == EndKind.Failed ? "WYNIK NIE WYSŁANY" : "SKAN ZAKOŃCZONY";
@@ -978,7 +978,7 @@ namespace WarpSentinel.Ui
                 foreach (string l in subLines) { Draw.TextCentered(g, l, fSub16, Theme.A(Theme.Text, ks), X(W / 2), y); y += X(22); }
             }
             float textY = X(232) + Math.Max(0, Draw.Wrap(g, endSub, fSub16, X(448)).Count - 1) * X(22);
-            Draw.Paragraph(g, endText, fSmall13, Theme.Muted, X(70), textY, X(380), X(19.5f), true);
+            Draw.Paragraph(g, endText, fSmall14, Theme.Muted, X(70), textY, X(380), X(19.5f), true);
 
             // -- karta stanu --
             RectangleF st = D(Pad, 290, 448, 50);
@@ -1023,22 +1023,22 @@ namespace WarpSentinel.Ui
             }
 
             // -- przyciski --
-            btn2Rect = D(Pad, 536, 448, 46);
-            string txt2 = endKind == EndKind.Sent ? "Zamknij (zakończy też wyszukiwanie)" : "Zamknij";
-            Draw.StrokeRound(g, hover == "btn2" ? Theme.Muted : Theme.Line, X(1), btn2Rect, X(12));
+            closeRect = D(Pad, 536, 448, 46);
+            string closeText = endKind == EndKind.Sent ? "Zamknij (zakończy też wyszukiwanie)" : "Zamknij";
+            Draw.StrokeRound(g, hover == "close" ? Theme.Muted : Theme.Line, X(1), closeRect, X(12));
             {
-                SizeF sez = Draw.Measure(g, txt2, fBody);
-                Draw.Text(g, txt2, fBody, Theme.Muted, btn2Rect.X + (btn2Rect.Width - sez.Width) / 2, btn2Rect.Y + (btn2Rect.Height - sez.Height) / 2);
+                SizeF sz = Draw.Measure(g, closeText, fBody);
+                Draw.Text(g, closeText, fBody, Theme.Muted, closeRect.X + (closeRect.Width - sz.Width) / 2, closeRect.Y + (closeRect.Height - sz.Height) / 2);
             }
 
-            btn1Rect = RectangleF.Empty;
-            string txt1 = endKind == EndKind.Test ? "Otwórz folder raportu" : (endKind == EndKind.Failed && retryAllowed ? "Spróbuj ponownie" : "");
-            if (txt1.Length > 0)
+            actionRect = RectangleF.Empty;
+            string actionText = endKind == EndKind.Test ? "Otwórz folder raportu" : (endKind == EndKind.Failed && retryAllowed ? "Spróbuj ponownie" : "");
+            if (actionText.Length > 0)
             {
-                btn1Rect = D(Pad, 478, 448, 46);
-                Draw.FillRound(g, hover == "btn1" ? Theme.CyanHover : Theme.Cyan, btn1Rect, X(12));
-                SizeF sz = Draw.Measure(g, txt1, fSemi15);
-                Draw.Text(g, txt1, fSemi15, Theme.Bg, btn1Rect.X + (btn1Rect.Width - sz.Width) / 2, btn1Rect.Y + (btn1Rect.Height - sz.Height) / 2);
+                actionRect = D(Pad, 478, 448, 46);
+                Draw.FillRound(g, hover == "action" ? Theme.CyanHover : Theme.Cyan, actionRect, X(12));
+                SizeF sz = Draw.Measure(g, actionText, fSemi16);
+                Draw.Text(g, actionText, fSemi16, Theme.Bg, actionRect.X + (actionRect.Width - sz.Width) / 2, actionRect.Y + (actionRect.Height - sz.Height) / 2);
             }
         }
 
@@ -1071,7 +1071,7 @@ namespace WarpSentinel.Ui
             }
 
             float x = X(Pad), rightX = X(484), textX = x + X(58), wMax = rightX - textX - X(16);
-            var lines = Draw.Wrap(g, msg, fSmall13, wMax);
+            var lines = Draw.Wrap(g, msg, fSmall14, wMax);
             float h = X(14) + X(20) + lines.Count * X(20) + (button.Length > 0 ? X(38) : 0) + X(14);
 
             float sx = x;
@@ -1098,13 +1098,13 @@ namespace WarpSentinel.Ui
             float ty = cardRect.Y + X(14);
             Draw.Text(g, title, fSemi14, Theme.Text, cardRect.X + (textX - x), ty + X(1));
             ty += X(22);
-            foreach (string l in lines) { Draw.Text(g, l, fSmall13, Theme.Muted, cardRect.X + (textX - x), ty); ty += X(20); }
+            foreach (string l in lines) { Draw.Text(g, l, fSmall14, Theme.Muted, cardRect.X + (textX - x), ty); ty += X(20); }
             if (button.Length > 0)
             {
-                SizeF sz = Draw.Measure(g, button, fBold13);
+                SizeF sz = Draw.Measure(g, button, fSemi13);
                 cardButtonRect = new RectangleF(cardRect.X + (textX - x), ty + X(6), sz.Width + X(28), X(32));
                 Draw.FillRound(g, hover == "card" ? ControlPaint.Light(col, 0.25f) : col, cardButtonRect, X(10));
-                Draw.Text(g, button, fBold13, Theme.Bg, cardButtonRect.X + X(14), cardButtonRect.Y + (cardButtonRect.Height - sz.Height) / 2);
+                Draw.Text(g, button, fSemi13, Theme.Bg, cardButtonRect.X + X(14), cardButtonRect.Y + (cardButtonRect.Height - sz.Height) / 2);
             }
             else cardButtonRect = RectangleF.Empty;
         }
@@ -1127,8 +1127,8 @@ namespace WarpSentinel.Ui
                 }
                 else
                 {
-                    SizeF sz = Draw.Measure(g, "!", fSemi15);
-                    Draw.Text(g, "!", fSemi15, Theme.Bg, cx - sz.Width / 2, cy - sz.Height / 2);
+                    SizeF sz = Draw.Measure(g, "!", fSemi16);
+                    Draw.Text(g, "!", fSemi16, Theme.Bg, cx - sz.Width / 2, cy - sz.Height / 2);
                 }
             }
         }
