@@ -42,8 +42,7 @@ namespace WarpSentinel.Core
             }
             foreach (var cand in candidates)
             {
-                string t = cand;
-                foreach (char c in t) if (char.IsDigit(c)) return cand;
+                foreach (char c in cand) if (char.IsDigit(c)) return cand;
             }
             return candidates.Count == 1 ? candidates[0] : null;
         }

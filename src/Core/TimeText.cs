@@ -15,7 +15,7 @@ namespace WarpSentinel.Core
         /// <summary>Unix milliseconds of a DateTime; an unspecified kind is taken as local time.</summary>
         public static long ToMs(DateTime d)
         {
-            if ((d.Kind == DateTimeKind.Unspecified)) d = DateTime.SpecifyKind(d, DateTimeKind.Local);
+            if (d.Kind == DateTimeKind.Unspecified) d = DateTime.SpecifyKind(d, DateTimeKind.Local);
             return new DateTimeOffset(d).ToUnixTimeMilliseconds();
         }
 

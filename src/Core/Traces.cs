@@ -67,7 +67,7 @@ namespace WarpSentinel.Core
             FileSig sig = pl.Signature(path);
             if (sig.Status == "Valid")
             {
-                if ((!underProfile || overlay != null) || underMc) return null;          // signed outside the user profile, in an overlay folder or under .minecraft
+                if (!underProfile || overlay != null || underMc) return null;          // signed outside the user profile, in an overlay folder or under .minecraft
                 if (Microsoft.IsMatch(sig.Signer ?? "")) return null;                     // signed by Microsoft
                 return "z folderu użytkownika; " + sig.Text;
             }

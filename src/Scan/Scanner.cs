@@ -163,13 +163,12 @@ namespace WarpSentinel.Scan
             if (!string.IsNullOrEmpty(o.UserSid)) sid = o.UserSid;
             string user = Environment.UserName ?? "";
             if (!string.IsNullOrEmpty(o.UserName)) user = o.UserName;
-            var ctx = new ScanContext
+            return new ScanContext
             {
                 IsAdmin = admin,
                 Profile = profile.TrimEnd('\\'), AppData = appData.TrimEnd('\\'), LocalAppData = localAppData.TrimEnd('\\'),
                 Sid = sid, UserName = user, MemoryScan = o.Memory, MemoryPids = new List<int>(o.MemoryPids)
             };
-            return ctx;
         }
 
         // ---------------------------------------------------------------- poznanie systemu i gry
@@ -577,7 +576,7 @@ namespace WarpSentinel.Scan
                         Detail = string.Join("; ", bits),
                         Where = g.Exe.Length > 0 ? ctx.Where(g.Exe) : "",
                         Time = g.Start,
-                        Size = g.Exe.Length > 0 ? FileAttr.Size(g.Exe) : (long?)null,
+                        Size = g.Exe.Length > 0 ? FileAttr.Size(g.Exe) : null,
                         Sha256 = sha
                     });
                 }
@@ -633,7 +632,7 @@ namespace WarpSentinel.Scan
                             Detail = sigText,
                             Where = ctx.Where(path),
                             Time = FileAttr.ModifiedMs(path),
-                            Size = exists ? FileAttr.Size(path) : (long?)null,
+                            Size = exists ? FileAttr.Size(path) : null,
                             Sha256 = sha,
                             Deleted = !exists
                         });
@@ -914,8 +913,7 @@ namespace WarpSentinel.Scan
 
                 var byExt = new Dictionary<string, int> { { "exe", 0 }, { "dll", 0 }, { "jar", 0 }, { "ahk", 0 } };
                 long recent = Now() - TimeText.DayMs;
-                var all = new List<UsnEntry>(dedup.Values);
-                foreach (UsnEntry r in all)
+                foreach (UsnEntry r in dedup.Values)
                 {
                     if (r.Type == "deleted" && r.Time.HasValue)
                         td.SetMax(td.Deleted48, r.Name.ToLowerInvariant(), r.Time);

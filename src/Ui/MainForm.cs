@@ -436,8 +436,7 @@ namespace WarpSentinel.Ui
             for (int i = 0; i < Steps; i++) { stepState[i] = 0; stepAt[i] = -10; }
             footer = "Nie zamykaj okna – to potrwa minutę lub dwie";
             Invalidate();
-            var th = new Thread(() => ScanThread(s)) { IsBackground = true, Name = "scan", Priority = ThreadPriority.BelowNormal };
-            th.Start();
+            new Thread(() => ScanThread(s)) { IsBackground = true, Name = "scan", Priority = ThreadPriority.BelowNormal }.Start();
         }
 
         private void ScanThread(ScanSession s)
@@ -447,9 +446,8 @@ namespace WarpSentinel.Ui
             {
                 sig = s == null ? TestMode.LoadSignatures(opt.Signatures) : SignatureSet.FromJson(s.Signatures);
             }
-            catch (Exception e0)
+            catch (Exception ex)
             {
-                var ex = e0;
                 Ui(() => Fail("Nie udało się wczytać sygnatur: " + ex.Message, false));
                 return;
             }
@@ -466,9 +464,8 @@ namespace WarpSentinel.Ui
 
             ScanResult r;
             try { r = sc.Run(TimeText.NowMs()); }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                var ex = e1;
                 Ui(() => Fail("Nieoczekiwany błąd skanu: " + ex.Message, false));
                 return;
             }
@@ -485,7 +482,7 @@ namespace WarpSentinel.Ui
                     TestMode.Write(path, r.Json);
                     if (opt.Search.Length > 0) TestMode.Search(opt, ctx, privacy, hasher, path, out sr);
                 }
-                catch (Exception e2) { err = e2.Message; }
+                catch (Exception ex) { err = ex.Message; }
                 Ui(delegate ()
                 {
                     stepsDone = Steps;
@@ -631,8 +628,7 @@ namespace WarpSentinel.Ui
                     else if (r.Status == 400 || r.Status == 410) break;   // sesja nieważna / wygasła
                     else if (r.Status == 429) Thread.Sleep(10000);
                 }
-                int finalWhy = why;
-                Ui(delegate () { searchState = finalWhy; closeAt = T + 10; Invalidate(); });
+                Ui(delegate () { searchState = why; closeAt = T + 10; Invalidate(); });
             })
             { IsBackground = true, Name = "search", Priority = ThreadPriority.BelowNormal }.Start();
         }
@@ -876,7 +872,7 @@ namespace WarpSentinel.Ui
                         {
                             g.SetClip(clip2, CombineMode.Intersect);
                             using (var br = new LinearGradientBrush(new RectangleF(shine - 1, track.Y, sw + 2, track.Height), Color.Transparent, Color.Transparent, 0f))
-                            { ColorBlend cb; br.InterpolationColors = cb = new ColorBlend { Colors = new[] { Theme.A(Theme.White, 0), Theme.A(Theme.White, 0.35), Theme.A(Theme.White, 0) }, Positions = new[] { 0f, 0.5f, 1f } }; g.FillRectangle(br, sr); }
+                            { br.InterpolationColors = new ColorBlend { Colors = new[] { Theme.A(Theme.White, 0), Theme.A(Theme.White, 0.35), Theme.A(Theme.White, 0) }, Positions = new[] { 0f, 0.5f, 1f } }; g.FillRectangle(br, sr); }
                         }
                         g.Clip = old;
                     }
@@ -898,7 +894,7 @@ namespace WarpSentinel.Ui
                 Draw.StrokeRound(g, Theme.Line, X(1), all, X(14));
                 for (int i = 0; i < Steps; i++)
                 {
-                    RectangleF row = D((Pad + 14), RowY(i), 420, 32);
+                    RectangleF row = D(Pad + 14, RowY(i), 420, 32);
                     if (!Vis(clip, row)) continue;
                     int st = stepState[i];
                     float cy = row.Y + row.Height / 2, cx = row.X + X(9);
