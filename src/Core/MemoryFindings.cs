@@ -19,7 +19,7 @@ namespace WarpSentinel.Core
         public const string KindHidden = "mem_hidden_module";
         public const string KindString = "mem_string";
 
-        public static void Add(Section s, MemTarget t, MemoryResult r, PatternSet patterns, string winRoot, Func<string, string> path, Func<string, string> describeFile, Func<string, string> sha)
+        public static void Add(Section s, MemTarget t, MemoryResult r, PatternSet patterns, string winRoot, Func<string, string> dosPath, Func<string, string> describeFile, Func<string, string> sha)
         {
             foreach (var pp in r.PrivatePe)
             {
@@ -32,7 +32,7 @@ namespace WarpSentinel.Core
             }
             foreach (var h in r.Hidden)
             {
-                string dos = path(h.DevicePath) ?? "";
+                string dos = dosPath(h.DevicePath) ?? "";
                 if (winRoot.Length > 0 && dos.StartsWith(winRoot, StringComparison.OrdinalIgnoreCase)) { r.SystemImages++; continue; }
                 string fileText = dos.Length > 0 ? describeFile(dos) : "pliku nie da się ustalić";
                 s.Add(new Finding

@@ -1328,7 +1328,7 @@ namespace WarpSentinel.Scan
             PatternSet pat = PatternSet.From(sig.Strings);
             string winRoot = WinRoot();
             Dictionary<string, string> volumes = null;
-            Func<string, string> winCheck = dev =>
+            Func<string, string> dosPath = dev =>
             {
                 if (string.IsNullOrEmpty(dev)) return "";
                 if (volumes == null) volumes = DeviceVolumes(new[] { dev });
@@ -1350,7 +1350,7 @@ namespace WarpSentinel.Scan
                 MemoryResult r;
                 using (m) r = MemoryScan.Run(m, pat, lim, () => sw.Elapsed.TotalSeconds, remaining);
                 remaining = Math.Max(0, remaining - r.BytesRead);
-                MemoryFindings.Add(s, t, r, pat, winRoot, winCheck, describe, hashOf);
+                MemoryFindings.Add(s, t, r, pat, winRoot, dosPath, describe, hashOf);
                 lines.Add(MemoryFindings.Note(t, r, pat.Count, lim.MaxBytes));
                 if (r.WalkCut) cut = true;
             }
