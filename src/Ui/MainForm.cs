@@ -789,7 +789,7 @@ namespace WarpSentinel.Ui
         private void PaintInfo(Graphics g)
         {
             float x = X(Pad), y = X(100), w = X(448), lh = X(21);
-            string pre = "Sprawdza mody i klienty Minecrafta oraz programy na komputerze; sprawdzający może też wyszukać pliki. Wynik widzi tylko zespół SelviTia. Zasady";
+            string pre = Info + " Zasady";
             var lines = Draw.Wrap(g, pre, fSmall14, w);
             for (int i = 0; i < lines.Count; i++, y += lh)
             {
