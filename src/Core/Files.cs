@@ -46,6 +46,13 @@ namespace WarpSentinel.Core
             catch (Exception) { }
             return null;
         }
+
+        // "|rozmiar|czas zapisu" pliku do kluczy pamięci podręcznej, które tracą ważność po zmianie pliku; "" gdy pliku nie da się odczytać.
+        public static string Stamp(string path)
+        {
+            try { var f = new FileInfo(path); return "|" + f.Length + "|" + f.LastWriteTimeUtc.Ticks; }
+            catch (Exception) { return ""; }
+        }
     }
 
     // Skrót SHA-256 pliku, z pamięcią podręczną po ścieżce, rozmiarze i czasie zapisu.
@@ -60,8 +67,7 @@ namespace WarpSentinel.Core
         public string Sha256(string path, long maxBytes = 128 * Mb)
         {
             if (string.IsNullOrEmpty(path)) return "";
-            string key = path.ToLowerInvariant();
-            try { var f = new FileInfo(path); key += "|" + f.Length + "|" + f.LastWriteTimeUtc.Ticks; } catch (Exception) { }
+            string key = path.ToLowerInvariant() + FileAttr.Stamp(path);
             lock (gate) { string c; if (cache.TryGetValue(key, out c)) return c; }
 
             try

@@ -15,8 +15,7 @@ namespace WarpSentinel.Win {
     private const int TRUST_E_BAD_DIGEST = unchecked((int)0x80096010);
     private const int CRYPT_E_FILE_ERROR = unchecked((int)0x80092003);
     public static FileSig Check(string path) {
-      var key = (path ?? "").ToLowerInvariant();
-      try { var info = new System.IO.FileInfo(path); key += "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks; } catch (Exception) { }
+      var key = (path ?? "").ToLowerInvariant() + FileAttr.Stamp(path);
       lock (Gate) { FileSig cached; if (Cache.TryGetValue(key, out cached)) return cached; }
       var result = new FileSig();
       try {
